@@ -39,7 +39,7 @@ namespace Gspeak_Installer{
             WebClient client = new WebClient();
 
             try {
-                string    response = client.DownloadString("https://updates.example/versions");
+                string    response = client.DownloadString(Environment.GetEnvironmentVariable("VERSIONS_URL") ?? "https://updates.example/versions");
 
                 Match version = Regex.Match(response, "version = {(.*)}");
 

@@ -40,6 +40,20 @@ namespace Gspeak_Installer{
             return shown;
         }
 
+        const string Listing = "version = {15}\navaliable = {1,2}\nsoftware = {\nname = \"A\"\n\nkey = \"HKEY_CURRENT_USER\\None\"\naddto = {1,2}\n}\nsoftware = {\nname = \"B\"\n\nkey = \"HKEY_CURRENT_USER\\None\"\naddto = {2}\n}";
+
+        [Theory]
+        [InlineData(Listing, "1: A: not found\n2: A: not found, B: not found\n")]
+        [InlineData("version = {14}", "Installer outdated!")]
+        [InlineData("avaliable = {1}", "Connection to server failed!")]
+        [InlineData(null, "server failed\nError: ")]
+        public void StartChecksTheListing(string listing, string shown) {
+            string file = Path.GetTempFileName();
+            if (listing == null) File.Delete(file); else File.WriteAllText(file, listing);
+            Environment.SetEnvironmentVariable("VERSIONS_URL", "file://" + file);
+            Assert.Contains(shown, Shown(() => typeof(Info).Assembly.EntryPoint.Invoke(null, null)).Single());
+        }
+
         [Fact]
         public void InstallDownloadsIntoRegisteredFolders() {
             string folder = Directory.CreateDirectory(Path.GetTempPath() + Guid.NewGuid()).FullName, source = Path.GetTempFileName();
