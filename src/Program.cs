@@ -79,10 +79,8 @@ namespace Gspeak_Installer{
 
                     foreach (string j in at.Groups[1].ToString().Split(',')) {
                         foreach (Version k in avaliable) {
-                            // Parsed per version, so a non-numeric addto entry throws
-                            // FormatException, which the WebException handler doesn't catch.
-                            // Unlisted versions are skipped silently.
-                            if (k.V == Int32.Parse(j)) {
+                            // Empty or non-numeric entries and unlisted versions are skipped silently.
+                            if (Int32.TryParse(j, out int n) && k.V == n) {
                                 k.req.Add(s);
                                 break;
                             }
@@ -94,6 +92,7 @@ namespace Gspeak_Installer{
                 Application.SetCompatibleTextRenderingDefault(false);
                 Application.Run(new Info(avaliable));
             } 
+            catch (FormatException) { MessageBox.Show("Connection to server failed!"); }
             catch (WebException err) {
                 MessageBox.Show("Connection to Gspeak server failed\n" + String.Format("Error: {0}\n", err.Status), null, MessageBoxButtons.OK, MessageBoxIcon.Hand);
             }

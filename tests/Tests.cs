@@ -46,6 +46,8 @@ namespace Gspeak_Installer{
         [InlineData(Listing, "1: A: not found\n2: A: not found, B: not found\n")]
         [InlineData("version = {14}", "Installer outdated!")]
         [InlineData("avaliable = {1}", "Connection to server failed!")]
+        [InlineData("version = {15}", "Connection to server failed!")]
+        [InlineData("version = {15}\navaliable = {1}\nsoftware = {\n\n\n\naddto = {}\n}", "1: \n")]
         [InlineData(null, "server failed\nError: ")]
         public void StartChecksTheListing(string listing, string shown) {
             string file = Path.GetTempFileName();
