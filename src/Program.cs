@@ -58,9 +58,7 @@ namespace Gspeak_Installer{
 
                 // If the "avaliable" line is absent the group is empty, Split yields one empty
                 // string, and Int32.Parse throws.
-                string[] avstr = listed.Groups[1].ToString().Split(',');
-
-                foreach (string i in avstr) avaliable.Add(new Version(Int32.Parse(i)));
+                foreach (string i in listed.Groups[1].ToString().Split(',')) avaliable.Add(new Version(Int32.Parse(i)));
 
                 // Each block must be exactly four lines then a line with braces, closed by "}" on
                 // its own line; "." never crosses a newline, and "\n" alone means CRLF listings
